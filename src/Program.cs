@@ -9,7 +9,7 @@ namespace Mimerex.ImportAD
 {
   static class Program
   {
-    private static CmdLine CmdLine = new CmdLine();
+    internal static CmdLine CmdLine = new CmdLine();
     private static bool ShowProgress = false;         // show import progress
     private static int nLastRetStrLen = 0;            // length of last retreat string len
     private static bool WaitAtEnd = false;             // wait for enter before exit
