@@ -46,16 +46,18 @@ namespace Mimerex.ImportAD.Util
 
         /// <summary>
         /// A switch is matched without regard to case and takes the next argument that is not a
-        /// switch as its value. An unknown switch or a value with no switch before it throws.
+        /// switch as its value (so "/log /tmp/import.log" keeps the path). An unknown switch or a
+        /// value with no switch before it throws.
         /// </summary>
         public void Parse(string[] args)
         {
             Switch last = null;
             foreach (string arg in args)
             {
-                if (arg.StartsWith("/"))
+                Switch named = Switches.Values.FirstOrDefault(s => string.Equals(s.Name, arg, StringComparison.OrdinalIgnoreCase));
+                if (named != null || (arg.StartsWith("/") && last == null))
                 {
-                    last = Switches.Values.FirstOrDefault(s => string.Equals(s.Name, arg, StringComparison.OrdinalIgnoreCase));
+                    last = named;
                     if (last == null)
                         throw new Exception(string.Format("Error: Unknown parameter '{0}'", arg));
                     last.IsPresent = true;

@@ -19,7 +19,7 @@ namespace ImportAD.Tests
         [InlineData("Unknown option 'all' in parameter '/users'", "/adpath", "LDAP://x", "/conn", "c", "/users", "all")]
         [InlineData("Unknown option 'printers' in parameter '/objects'", "/adpath", "LDAP://x", "/conn", "c", "/objects", "printers")]
         [InlineData("Specify at least one option in parameter '/objects'", "/adpath", "LDAP://x", "/conn", "c", "/objects", "flat")]
-        [InlineData("Unknown parameter '/verbose'", "/adpath", "LDAP://x", "/conn", "c", "/users", "/verbose")]
+        [InlineData("Unknown parameter '/verbose'", "/adpath", "LDAP://x", "/verbose", "/conn", "c", "/users")]
         [InlineData("Unexpected value 'extra'", "/adpath", "LDAP://x", "extra", "/conn", "c", "/users")]
         public void BadCommandLineStopsWithItsError(string error, params string[] args)
         {

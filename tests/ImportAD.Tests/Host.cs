@@ -76,7 +76,7 @@ namespace ImportAD.Tests
         /// </summary>
         public static List<object[]> Rows(string sql)
         {
-            using var con = new NpgsqlConnection("Host=/var/run/postgresql;Database=importad;Username=" + Environment.UserName);
+            using var con = new NpgsqlConnection("Host=/var/run/postgresql;Pooling=false;Database=importad;Username=" + Environment.UserName);
             con.Open();
             using var cmd = new NpgsqlCommand(sql, con);
             using var reader = cmd.ExecuteReader();
