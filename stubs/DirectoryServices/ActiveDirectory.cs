@@ -18,15 +18,13 @@ namespace System.DirectoryServices.ActiveDirectory
     {
         public DirectoryContext(DirectoryContextType contextType, string name, string username, string password)
         {
-            ContextType = contextType;
             Name = name;
             UserName = username;
             Password = password;
         }
 
-        public DirectoryContextType ContextType { get; }
         public string Name { get; }
-        public string UserName { get; }
+        internal string UserName { get; }
         internal string Password { get; }
 
         internal DirectoryEntry RootDse() => new DirectoryEntry("LDAP://" + Name + "/RootDSE", UserName, Password);
@@ -78,13 +76,7 @@ namespace System.DirectoryServices.ActiveDirectory
 
     public class ActiveDirectorySchemaProperty
     {
-        internal ActiveDirectorySchemaProperty(string name, ActiveDirectorySyntax syntax)
-        {
-            Name = name;
-            Syntax = syntax;
-        }
-
-        public string Name { get; }
+        internal ActiveDirectorySchemaProperty(ActiveDirectorySyntax syntax) { Syntax = syntax; }
         public ActiveDirectorySyntax Syntax { get; }
     }
 
@@ -99,6 +91,6 @@ namespace System.DirectoryServices.ActiveDirectory
 
         // null when the schema has no such attribute (or its syntax is not in the table).
         public ActiveDirectorySchemaProperty FindProperty(string ldapDisplayName) =>
-            syntaxes.TryGetValue(ldapDisplayName, out var s) ? new ActiveDirectorySchemaProperty(ldapDisplayName, s) : null;
+            syntaxes.TryGetValue(ldapDisplayName, out var s) ? new ActiveDirectorySchemaProperty(s) : null;
     }
 }

@@ -15,8 +15,6 @@ namespace System.DirectoryServices
         readonly Dictionary<string, object[]> cache = new Dictionary<string, object[]>(StringComparer.OrdinalIgnoreCase);
         bool loaded;
 
-        public DirectoryEntry(string path) : this(path, null, null) { }
-
         // Nothing is sent to the server until the first property read, as in ADSI.
         public DirectoryEntry(string path, string username, string password)
         {
@@ -76,7 +74,7 @@ namespace System.DirectoryServices
                     return null;
                 case "get":
                     return Properties[args[0].ToString()].Value ?? throw new DirectoryServicesCOMException(
-                        "The directory property cannot be found in the cache: " + args[0], 0, null);
+                        "The directory property cannot be found in the cache: " + args[0], 0);
                 default:
                     throw new NotSupportedException("ADSI method " + methodName);
             }
@@ -95,7 +93,7 @@ namespace System.DirectoryServices
         void Load(string[] names)
         {
             var entries = Ldap.Search(Target, User, Pswd, "(objectClass=*)", SearchScope.Base, names, 0, 0);
-            if (entries.Count == 0) throw new DirectoryServicesCOMException("There is no such object on the server: " + Path, 0, null);
+            if (entries.Count == 0) throw new DirectoryServicesCOMException("There is no such object on the server: " + Path, 0);
             foreach (var v in Ldap.Values(entries[0], Target, User, Pswd, false)) cache[v.Key] = v.Value;
         }
     }
@@ -129,14 +127,11 @@ namespace System.DirectoryServices
 
     public class DirectoryServicesCOMException : COMException
     {
-        public DirectoryServicesCOMException(string message, int extendedError, string extendedErrorMessage, Exception inner = null)
-            : base(message, inner)
+        public DirectoryServicesCOMException(string message, int extendedError, Exception inner = null) : base(message, inner)
         {
             ExtendedError = extendedError;
-            ExtendedErrorMessage = extendedErrorMessage;
         }
 
         public int ExtendedError { get; }
-        public string ExtendedErrorMessage { get; }
     }
 }

@@ -1,6 +1,5 @@
 // Replaces the Windows-only System.DirectoryServices API (ADSI) over System.DirectoryServices.Protocols:
 // DirectorySearcher and its results.
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
@@ -20,7 +19,7 @@ namespace System.DirectoryServices
             if (filter != null) Filter = filter;
         }
 
-        public DirectoryEntry SearchRoot { get; set; }
+        public DirectoryEntry SearchRoot { get; }
         public string Filter { get; set; } = "(objectClass=*)";
         public SearchScope SearchScope { get; set; } = SearchScope.Subtree;
         // Empty: all attributes.
@@ -74,7 +73,6 @@ namespace System.DirectoryServices
             new ResultPropertyValueCollection(values.TryGetValue(name, out var v) ? v : new object[0]);
 
         public bool Contains(string propertyName) => values.ContainsKey(propertyName);
-        public ICollection PropertyNames => values.Keys;
     }
 
     public class ResultPropertyValueCollection : ReadOnlyCollection<object>

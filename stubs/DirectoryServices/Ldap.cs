@@ -20,7 +20,7 @@ namespace System.DirectoryServices
         public static LdapPath Parse(string path)
         {
             if (path == null || !path.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase))
-                throw new DirectoryServicesCOMException("Unknown ADSI path: " + path, 0, null);
+                throw new DirectoryServicesCOMException("Unknown ADSI path: " + path, 0);
             string rest = path.Substring(7);
             int slash = 0;
             while ((slash = rest.IndexOf('/', slash)) > 0 && rest[slash - 1] == '\\') slash++;
@@ -215,7 +215,8 @@ namespace System.DirectoryServices
             int code = 0;
             if (server != null && server.Length >= 8)
                 int.TryParse(server.Substring(0, 8), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code);
-            return new DirectoryServicesCOMException(e.Message + (string.IsNullOrEmpty(server) ? "" : " " + server), code, server, e);
+            string message = string.IsNullOrEmpty(server) || e.Message.Contains(server) ? e.Message : e.Message + " " + server;
+            return new DirectoryServicesCOMException(message, code, e);
         }
     }
 
