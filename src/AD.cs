@@ -438,9 +438,9 @@ namespace Mimerex.ImportAD
             // binding.
             long value = (int)adsLargeInteger.GetType().InvokeMember("HighPart", System.Reflection.BindingFlags.GetProperty, null, adsLargeInteger, null);
             value <<= 32;
-            // LowPart is signed. Adding it after the shift subtracts 2^32 when its top bit is set,
-            // e.g. HighPart 0, LowPart -1 gives -1, not 4294967295.
-            value += (int)adsLargeInteger.GetType().InvokeMember("LowPart", System.Reflection.BindingFlags.GetProperty, null, adsLargeInteger, null);
+            // LowPart is the unsigned low 32 bits: taken as uint so that a set top bit does not
+            // subtract 2^32, e.g. HighPart 0, LowPart -1 gives 4294967295.
+            value += (uint)(int)adsLargeInteger.GetType().InvokeMember("LowPart", System.Reflection.BindingFlags.GetProperty, null, adsLargeInteger, null);
             return value;
         }
 

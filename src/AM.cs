@@ -295,7 +295,7 @@ order by Prio asc",
                     if (MapAdGuid2NodeId.ContainsKey(de.Parent.Guid.ToString()))
                         parentFolderId = MapAdGuid2NodeId[de.Parent.Guid.ToString()];
 
-                nodeId = Db.CreateObject(AM.Class.Folder, AD.ParamStringOrEmpty(de, "cn"), parentFolderId, guid);
+                nodeId = Db.CreateObject(AM.Class.Folder, AD.ParamStringOrEmpty(de, "name"), parentFolderId, guid);
 			}
 			// Recorded before properties are updated so child objects processed later find this
 			// folder.
