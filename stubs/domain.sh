@@ -145,6 +145,8 @@ frank = user(other, 'Frank Hill', 'CN=Users', 'frank')
 for s in corp, other:
     user(s, 'importer', 'CN=Users', 'importer', pw='Import.Pass1',
          userPrincipalName='importer@corp.example', description='ImportAD service account')
+# a whole-domain import reads entries (e.g. CN=NTDS Quotas) that only administrators may read
+members('CN=Domain Admins,CN=Users,' + corp.domain_dn(), ('CN=importer,CN=Users,' + corp.domain_dn(),) * 2)
 computer('PC01', 'OU=Sales', description='Sales desk 1', operatingSystemVersion='6.1')
 computer('PC02', 'OU=Sales', uac=4098, description='Sales desk 2 (disabled)')
 computer('PC03', 'OU=Team,OU=Sales', description='Team desk')
