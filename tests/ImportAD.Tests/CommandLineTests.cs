@@ -36,5 +36,19 @@ namespace ImportAD.Tests
             Assert.Equal(1, code);
             Assert.Contains("Target can be one of the following values", output);
         }
+
+        [Fact]
+        public void ConnReachesTheDatabaseAndAWrongDbStops()
+        {
+            Host.ResetDb();
+            string ann = Host.Corp + "CN=Ann Lee," + Host.Sales;
+            var (code, output) = Host.Run("/adpath", ann, "/conn", "Data Source=localhost;Initial Catalog=importad;Integrated Security=True",
+                "/users", "/login", Host.Login, "/pswd", Host.Pswd);
+            Assert.Equal(0, code);
+            Assert.Equal("CORP\\ann", Host.Scalar("select txtLogin from kls_user"));
+            (code, output) = Host.Run("/adpath", ann, "/server", "localhost", "/db", "nodb", "/users", "/login", Host.Login, "/pswd", Host.Pswd);
+            Assert.Equal(1, code);
+            Assert.Contains("database \"nodb\" does not exist", output);
+        }
     }
 }
