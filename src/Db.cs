@@ -139,27 +139,16 @@ namespace Mimerex.ImportAD
         #region Administration
 
         /// <summary>
-        /// Finds the person (node of class User and its kls_user row) by GUID, or a person without
-        /// GUID by login, else creates it in the AD import folder; then writes its AD values.
+        /// Finds the person (node of class User and its kls_user row) by GUID, else creates it in
+        /// the AD import folder; then writes its AD values.
         /// </summary>
         public static int ProcessUser(AdObject de)
         {
             string guid = de.Guid.ToString();
             string login = AD.GetNetbiosDomainName(de) + "\\" + Convert.ToString(de.Properties["sAMAccountName"].Value);
-            object found = Scalar(
-                @"select n.intNodeId from tblNode n left join kls_user u on u.intUserId=n.intNodeId
-where n.lintClassId=@classId and n.bolHidden=0
-    and (lower(n.txtLDAPGUID)=lower(@guid) or (isnull(n.txtLDAPGUID,'')='' and lower(u.txtLogin)=lower(@login)))
-order by case when lower(n.txtLDAPGUID)=lower(@guid) then 0 else 1 end, n.intNodeId",
-                "@classId", (int)AM.Class.User, "@guid", guid, "@login", login);
-            int id;
-            if (found == null)
-                id = CreateObject(AM.Class.User, Convert.ToString(de.Properties["cn"].Value), GetAdImportFolderNodeId(), guid);
-            else
-            {
-                id = Convert.ToInt32(found);
-                Execute("update tblNode set txtLDAPGUID=@guid where intNodeId=@id", "@guid", guid, "@id", id);
-            }
+            object found = Scalar("select min(intNodeId) from tblNode where lintClassId=@classId and bolHidden=0 and lower(txtLDAPGUID)=lower(@guid)",
+                "@classId", (int)AM.Class.User, "@guid", guid);
+            int id = found == null ? CreateObject(AM.Class.User, Convert.ToString(de.Properties["cn"].Value), GetAdImportFolderNodeId(), guid) : Convert.ToInt32(found);
             Log("Person {0} '{1}' ({2})", id, login, found == null ? "new" : "found");
 
             Execute("insert into kls_user (intUserId) select @id where not exists (select 1 from kls_user where intUserId=@id)", "@id", id);

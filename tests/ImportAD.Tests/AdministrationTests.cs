@@ -137,16 +137,14 @@ namespace ImportAD.Tests
         public void RemoveTakesPersonsNotImportedOutOfUse()
         {
             Host.ResetDb();
-            // Persons entered by hand, without GUID: xavier is not in AD, dave is found by login
-            Host.Rows("insert into tblNode (lintClassId, txtName) values (7, 'Xavier'); insert into kls_user (intUserId, txtLogin) values (scope_identity(), 'CORP\\xavier');" +
-                "insert into tblNode (lintClassId, txtName) values (7, 'Dave'); insert into kls_user (intUserId, txtLogin) values (scope_identity(), 'corp\\DAVE')");
+            // A person entered by hand, without GUID, is not AD-imported and stays
+            Host.Rows("insert into tblNode (lintClassId, txtName) values (7, 'Xavier'); insert into kls_user (intUserId, txtLogin) values (scope_identity(), 'CORP\\xavier')");
             Imported(SalesStaff, "/users");
             Imported("OU=Team," + Host.Sales, "/users", "remove");
 
             Assert.Equal(@"CORP\ann,CORP\bob,CORP\eve,CORP\gina,OTHER\frank", Logins("select intUserId from kls_user where bolRemoved=1"));
             Assert.Equal(@"CORP\dave,CORP\xavier", Logins("select intUserId from kls_user where bolRemoved=0"));
             Assert.Equal(@"CORP\dave,CORP\xavier", Members("Everyone"));
-            Assert.Equal("Dave", Host.Scalar("select n.txtName from tblNode n join kls_user u on u.intUserId=n.intNodeId where u.txtLogin='CORP\\dave' and n.txtLDAPGUID is not null"));
 
             // Imported again, a person is back in use
             Imported(Ann, "/users");
