@@ -129,15 +129,15 @@ namespace Mimerex.ImportAD
             // goes to the same server the object was bound through.
             string hostPart = (serverHostname.Length > 0) ? serverHostname : dnsDomainName;
             string rootDseUrl = string.Format("LDAP://{0}/RootDSE", hostPart);
-            DirectoryEntry rootDseDe = new DirectoryEntry(rootDseUrl, UserName, UserPswd);
+            using DirectoryEntry rootDseDe = new DirectoryEntry(rootDseUrl, UserName, UserPswd);
             Log("Connected to RootDSE");
             string configNc = rootDseDe.Properties["configurationNamingContext"][0].ToString();
             Log("ConfigurationNamingContext={0}", configNc);
 
             // Get Partitions container
-            DirectoryEntry partitionDe = new DirectoryEntry(string.Format("LDAP://{0}/cn=Partitions,", hostPart) + configNc, UserName, UserPswd);
+            using DirectoryEntry partitionDe = new DirectoryEntry(string.Format("LDAP://{0}/cn=Partitions,", hostPart) + configNc, UserName, UserPswd);
             Log("Connected to Partitions, starting DS...");
-            DirectorySearcher ds = new DirectorySearcher(partitionDe);
+            using DirectorySearcher ds = new DirectorySearcher(partitionDe);
             ds.SearchScope = SearchScope.OneLevel;
             ds.PropertiesToLoad.Add("netbiosname");
             // The crossRef object in the Partitions container whose dnsRoot matches the domain
@@ -547,10 +547,11 @@ namespace Mimerex.ImportAD
                 // per-query size limit.
                 ds.PageSize = 1000;
                 Log("Starting directory searcher...");
-                foreach (SearchResult item in ds.FindAll())
-                {
-                    sr.Add(item.Path);
-                }
+                using (SearchResultCollection results = ds.FindAll())
+                    foreach (SearchResult item in results)
+                    {
+                        sr.Add(item.Path);
+                    }
             }
             return sr;
         }

@@ -272,7 +272,10 @@ Sample usage:
       // walk binds with the same credentials.
       foreach (DirectoryEntry child in de.Children)
       {
-        AdObject adChild = new AdObject(child.Path, AD.UserName, AD.UserPswd);
+        // The listed child is released once its path is read; the reopened object at the end of
+        // the pass, after the recursion into its own contents.
+        using AdObject adChild = new AdObject(child.Path, AD.UserName, AD.UserPswd);
+        child.Dispose();
 
         string name = adChild.Properties["name"].Value.ToString();
         switch (adChild.Class)
