@@ -184,7 +184,11 @@ Sample usage:
     {
       if (ShowProgress)
       {
-        Console.WriteLine(str);
+        // Pads over a longer previous retreat string, then backs the cursor to the start of this
+        // one so that the next retreat or finish string overwrites it.
+        string pad = new string(' ', Math.Max(0, nLastRetStrLen - str.Length));
+        Console.Write(str + pad + new string('\b', str.Length + pad.Length));
+        nLastRetStrLen = str.Length;
       }
     }
 
