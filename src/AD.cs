@@ -463,8 +463,7 @@ namespace Mimerex.ImportAD
             // GetInfoEx with flag 0 fetches just this attribute into the property cache, so that
             // Get can see it even when it isn't in the default cache.
             de.Invoke("GetInfoEx", new object[] { new object[] { attribute }, 0 });
-            var propretyValue = de.Invoke("Get", attribute).ToString();
-            return propretyValue;
+            return de.Invoke("Get", attribute).ToString();
         }
 
         public static int GetSinkLevel(DirectoryEntry de)

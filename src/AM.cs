@@ -32,7 +32,7 @@ namespace Mimerex.ImportAD
 		/// </summary>
 		public static int InitialSinkLevel = -1; // all parts of OU tree which are deeper than folder [Our users projection] containing users will be skipped when flat import is used
 
-		private static int AdImportedFoderNodeId = 0;
+		private static int AdImportedFolderNodeId = 0;
 		private static Dictionary<string, int> MapAdGuid2NodeId = new Dictionary<string, int>();
 		
 		private static bool AddToTempTable = false;
@@ -45,7 +45,7 @@ namespace Mimerex.ImportAD
 		{
 			set
 			{
-				AdImportedFoderNodeId = value;
+				AdImportedFolderNodeId = value;
 			}
 		}
 
@@ -68,11 +68,11 @@ namespace Mimerex.ImportAD
 		/// </summary>
 		private static int GetImportFolderNodeId()
 		{
-			if (AdImportedFoderNodeId > 0)
-				return AdImportedFoderNodeId;
+			if (AdImportedFolderNodeId > 0)
+				return AdImportedFolderNodeId;
 
-			AdImportedFoderNodeId = Db.GetAdImportFolderNodeId();
-			return AdImportedFoderNodeId;
+			AdImportedFolderNodeId = Db.GetAdImportFolderNodeId();
+			return AdImportedFolderNodeId;
 		}
 				
 		public static string GetQuery(string adClass)

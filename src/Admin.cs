@@ -30,34 +30,34 @@ namespace Mimerex.ImportAD
             }
             else
             {
-                int me = Db.ProcessUser(de);
-                ProcessedUsers.Add(guid, me);
+                int personId = Db.ProcessUser(de);
+                ProcessedUsers.Add(guid, personId);
 
                 // Process Manager
                 if (Db.IsSetPersonManagersSettingsEnabled())
                 {
-                    object adTokenManager = de.Properties["manager"].Value;
-                    if (adTokenManager != null)
+                    object managerDn = de.Properties["manager"].Value;
+                    if (managerDn != null)
                     {
                         // Managers are stored as raw DNs against the person id and resolved
                         // together in UpdateManagers, after every user exists. A null entry is
                         // still recorded.
-                        Managers.Add(me, adTokenManager.ToString());
+                        Managers.Add(personId, managerDn.ToString());
                     }
                     else
                     {
-                        Managers.Add(me, null);
+                        Managers.Add(personId, null);
                     }
                 }
 
                 // Profile completness monitoring
                 if (Mimerex.ImportAD.AM.MandatoryProperties.ContainsKey(7))
                 {
-                    Mimerex.ImportAD.AM.NodesToRecalculateErrorState.Add(me);
+                    Mimerex.ImportAD.AM.NodesToRecalculateErrorState.Add(personId);
                 }
 
                 Log("------------ Return ---------------------");
-                return me;
+                return personId;
             }
         }
 
@@ -89,8 +89,8 @@ namespace Mimerex.ImportAD
         {
             Log("Processing: {0}", group.Path);
 
-            List<int> members_us = new List<int>();
-            List<int> members_rs = new List<int>();
+            List<int> memberUsers = new List<int>();
+            List<int> memberRoles = new List<int>();
 
             // Getting primary members
             Log("Searching for primary users...");
@@ -114,8 +114,8 @@ namespace Mimerex.ImportAD
                     continue;
                 }
 
-                var usid = ProcessUser(user);
-                members_us.Add(usid);
+                var userId = ProcessUser(user);
+                memberUsers.Add(userId);
             }
 
             // Searching for members
@@ -126,12 +126,12 @@ namespace Mimerex.ImportAD
             // Getting members
             foreach (var member in members)
             {
-                AdObject memeber_obj = new AdObject(member, AD.UserName, AD.UserPswd);
+                AdObject memberObj = new AdObject(member, AD.UserName, AD.UserPswd);
 
                 AdObject.AdClass memberClass = AdObject.AdClass.Unknown;
                 try
                 {
-                    memberClass = memeber_obj.Class;
+                    memberClass = memberObj.Class;
                 }
                 catch (DirectoryServicesCOMException ex)
                 {
@@ -150,10 +150,10 @@ namespace Mimerex.ImportAD
                 if (memberClass == AdObject.AdClass.ForeignSecurityPrincipal)
                 {
                     Log("Memeber is Foreign Security Principal (FSP)");
-                    AdObject origFsp = memeber_obj;
-                    // Resolution swaps memeber_obj for the object the FSP points to. Only Resolved
+                    AdObject origFsp = memberObj;
+                    // Resolution swaps memberObj for the object the FSP points to. Only Resolved
                     // goes on to the class switch, and every other result skips the member.
-                    switch (ForeignSecurityPrincipal.Resolve(origFsp, out memeber_obj))
+                    switch (ForeignSecurityPrincipal.Resolve(origFsp, out memberObj))
                     {
                         case ForeignSecurityPrincipal.ResolveResult.Skipped:
                             Program.WriteYellowLine($"Warning: Skipped ForeignSecurityPrincipal \"{origFsp.Path}\" (due settings).");
@@ -171,7 +171,7 @@ namespace Mimerex.ImportAD
                             Log("FSP - unknown domain");
                             continue;
                         case ForeignSecurityPrincipal.ResolveResult.Resolved:
-                            memberClass = memeber_obj.Class;
+                            memberClass = memberObj.Class;
                             break;
                         default:
                             Program.WriteYellowLine($"Warning: Skipped ForeignSecurityPrincipal \"{origFsp.Path}\" (unknown resolution result).");
@@ -179,39 +179,39 @@ namespace Mimerex.ImportAD
                     }
                 }
 
-                Log("Processing member '{0}': {1}", memeber_obj.SchemaClassName, member);
+                Log("Processing member '{0}': {1}", memberObj.SchemaClassName, member);
                 // Members of other classes (computers, contacts, unknown) are ignored.
                 switch (memberClass)
                 {
                     case AdObject.AdClass.User:
                         // Skip object that belongs outside of imported OU
-                        if (AD.SelectedPathType == AD.ImportType.Ou && !IncludeOutsideGroups && !ObjectInsideImportedOu(memeber_obj))
+                        if (AD.SelectedPathType == AD.ImportType.Ou && !IncludeOutsideGroups && !ObjectInsideImportedOu(memberObj))
                         {
                             Log("Member user is outside OU and 'outsidegroups' option not present, skipping...");
                             continue;
                         }
 
-                        var usid = ProcessUser(memeber_obj);
-                        members_us.Add(usid);
+                        var userId = ProcessUser(memberObj);
+                        memberUsers.Add(userId);
                         break;
 
                     case AdObject.AdClass.Group:
                         // Skip object that belongs outside of imported OU
-                        if (AD.SelectedPathType == AD.ImportType.Ou && !IncludeOutsideGroups && !ObjectInsideImportedOu(memeber_obj))
+                        if (AD.SelectedPathType == AD.ImportType.Ou && !IncludeOutsideGroups && !ObjectInsideImportedOu(memberObj))
                         {
                             Log("Member group is outside OU and 'outsidegroups' option not present, skipping...");
                             continue;
                         }
 
-                        var gsid = ProcessGroup(memeber_obj);
-                        members_rs.Add(gsid);
+                        var groupId = ProcessGroup(memberObj);
+                        memberRoles.Add(groupId);
                         break;                   
                 }
             }
             // Member lists are written after the whole membership has been walked. Skipped members
             // are left out of both lists.
-            Db.SetRoleMemberUsers(roleId, members_us);
-            Db.SetRoleMemeberGroups(roleId, members_rs);
+            Db.SetRoleMemberUsers(roleId, memberUsers);
+            Db.SetRoleMemberGroups(roleId, memberRoles);
             Log("------------ Return ---------------------");
         }
 

@@ -226,7 +226,7 @@ namespace Mimerex.ImportAD
             SetMembers("kls_role_user", "lintUserId", roleId, users);
         }
 
-        public static void SetRoleMemeberGroups(int roleId, List<int> roles)
+        public static void SetRoleMemberGroups(int roleId, List<int> roles)
         {
             SetMembers("kls_role_role", "lintMemberRoleId", roleId, roles);
         }

@@ -548,8 +548,8 @@ Sample usage:
             // Reading properties forces the directory bind, so a bad path, unreachable server or
             // denied access fails here, before anything is written to the database.
             object dummy = ado.Properties["cn"].Value;
-            string dummy2 = ado.Properties["distinguishedName"].Value.ToString();
-            Log("DN: {0}", dummy2);
+            string dn = ado.Properties["distinguishedName"].Value.ToString();
+            Log("DN: {0}", dn);
           }
           catch (Exception e)
           {
