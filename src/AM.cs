@@ -249,9 +249,8 @@ order by Prio asc",
 			if (AddToTempTable)
 				Db.AddComputerToTmpTable(nodeId);
 
-			// Keys 6, 5 and -1 are the ComputerSet, DesktopComputer and Computer class values; the
-			// error state is recalculated only for a real node.
-			if (MandatoryProperties.ContainsKey(6) || MandatoryProperties.ContainsKey(5) || MandatoryProperties.ContainsKey(-1))
+			// The error state is recalculated only for a real node.
+			if (MandatoryProperties.ContainsKey((int)Class.ComputerSet) || MandatoryProperties.ContainsKey((int)Class.DesktopComputer) || MandatoryProperties.ContainsKey((int)Class.Computer))
 			{
 				if (nodeId != 0)
 					NodesToRecalculateErrorState.Add(nodeId);
@@ -309,8 +308,7 @@ order by Prio asc",
 				Db.UpdateNodeGUID(nodeId, guid);
 			}
 
-			// Key 30 is the Folder class value.
-			if (MandatoryProperties.ContainsKey(30))			
+			if (MandatoryProperties.ContainsKey((int)Class.Folder))			
 				NodesToRecalculateErrorState.Add(nodeId);
 					
 		}

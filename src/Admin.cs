@@ -51,9 +51,9 @@ namespace Mimerex.ImportAD
                 }
 
                 // Profile completness monitoring
-                if (Mimerex.ImportAD.AM.MandatoryProperties.ContainsKey(7))
+                if (AM.MandatoryProperties.ContainsKey((int)AM.Class.User))
                 {
-                    Mimerex.ImportAD.AM.NodesToRecalculateErrorState.Add(personId);
+                    AM.NodesToRecalculateErrorState.Add(personId);
                 }
 
                 Log("------------ Return ---------------------");
