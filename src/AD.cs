@@ -325,11 +325,9 @@ namespace Mimerex.ImportAD
                     if (multiple != null)
                     {
                         // "; " separator
-                        var str2 = "";
                         foreach (var item in multiple)
-                            str2 += string.Format("{0}; ", item);
-                        str2 = str2.TrimEnd(new char[] { ';', ' ' });
-                        str = str2;
+                            str += string.Format("{0}; ", item);
+                        str = str.TrimEnd(new char[] { ';', ' ' });
                     }
                     else
                         str = val.ToString();
@@ -401,7 +399,7 @@ namespace Mimerex.ImportAD
                 i = int.Parse(de.Properties[paramName].Value.ToString());
                 // Only 0 and 1 map to false and true. Any other integer, or a value that isn't an
                 // integer, gives DBNull.
-                return (i == 1 || i == 0) ? (i == 1 ? true : false) : (object)DBNull.Value;
+                return (i == 1 || i == 0) ? i == 1 : (object)DBNull.Value;
             }
             catch (Exception) { return DBNull.Value; }
         }

@@ -200,11 +200,10 @@ Sample usage:
         string pad = "";
         // Pads with spaces up to the length of the last retreat string so a shorter word covers it
         // fully; last length 30 and "done" (4) gives 26 spaces. Zero or negative means no padding.
-        int ml = nLastRetStrLen - str.Length;         // min length of padding
-        if (ml > 0) pad = new string(' ', ml);
-        string tempStr = str + pad;
+        int padLength = nLastRetStrLen - str.Length;
+        if (padLength > 0) pad = new string(' ', padLength);
         Console.ForegroundColor = col;
-        Console.WriteLine(tempStr);
+        Console.WriteLine(str + pad);
         Console.ForegroundColor = old;
         nLastRetStrLen = 0;
       }
