@@ -163,7 +163,7 @@ namespace Mimerex.ImportAD
         /// <summary>
         /// Gets the parent object (not name!) of this object.
         /// </summary>
-        public AdObject Parent
+        public new AdObject Parent
         {
             get
             {
