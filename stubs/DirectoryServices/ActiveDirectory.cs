@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace System.DirectoryServices.ActiveDirectory
 {
-    public enum DirectoryContextType { Domain, Forest, DirectoryServer, ConfigurationSet, ApplicationPartition }
+    public enum DirectoryContextType { Domain, DirectoryServer }
 
     public enum ActiveDirectorySyntax
     {

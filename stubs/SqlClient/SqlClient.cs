@@ -51,8 +51,6 @@ namespace System.Data.SqlClient
 
     public void Open() { Connection.Open(); }
 
-    public void Close() { Connection.Close(); }
-
     public void Dispose() { Connection.Dispose(); }
   }
 
@@ -100,8 +98,6 @@ namespace System.Data.SqlClient
     public int FieldCount { get { return Reader.FieldCount; } }
 
     public object this[int i] { get { return Reader.GetValue(i); } }
-
-    public object this[string name] { get { return Reader[name]; } }
 
     public bool IsDBNull(int i) { return Reader.IsDBNull(i); }
 
